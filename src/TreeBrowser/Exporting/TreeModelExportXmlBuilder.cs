@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Xml.Linq;
 using JetBrains.Annotations;
 using JetBrains.Application.Progress;
@@ -25,9 +27,36 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting
       myColumnNames = columnNames;
     }
 
+    private bool myRecursively;
+
+    public override void Process(TreeModel treeModel, IList<TreeModelNode> treeModelNodes, IProgressIndicator progress, bool recursively)
+    {
+      myRecursively = recursively;
+      base.Process(treeModel, treeModelNodes, progress, recursively);
+    }
+
     protected override void VisitTreeModelNode(int level, TreeModelNode treeModelNode, IProgressIndicator progress)
     {
-      // The root is created lazily on the first visit; an export with no nodes adds nothing to the
+      // Temporary nodes and their whole subtrees are left out, with no element of their own.
+      if (CheckTreeNodeIsTemp(treeModelNode))
+        return;
+
+      InNodeElement(() => base.VisitTreeModelNode(level, treeModelNode, progress));
+    }
+
+    protected override void ProcessTreeModelNode(int level, TreeModelNode treeModelNode, IProgressIndicator progress)
+    {
+      // A non-recursive export processes each node without visiting it, so its element is made
+      // here; a recursive one made it in VisitTreeModelNode.
+      if (myRecursively)
+        base.ProcessTreeModelNode(level, treeModelNode, progress);
+      else
+        InNodeElement(() => base.ProcessTreeModelNode(level, treeModelNode, progress));
+    }
+
+    private void InNodeElement(Action writeNode)
+    {
+      // The root is created lazily on the first node; an export with no nodes adds nothing to the
       // document.
       if (myHead == null)
       {
@@ -39,7 +68,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting
       myHead.Add(node);
       myHead = node;
 
-      base.VisitTreeModelNode(level, treeModelNode, progress);
+      writeNode();
       myHead = myHead.Parent;
     }
 
