@@ -256,7 +256,16 @@ namespace Example
       var other = new TextBox {Dock = DockStyle.Bottom};
       form.Controls.Add(list);
       form.Controls.Add(other);
-      UIResultListPublisherBehavior.BindToWinForms(lifetime.Lifetime, automation, list, new WindowsHookManager(), new UIApplication(new ShellLocks(), new MainWindow()));
+      try
+      {
+        UIResultListPublisherBehavior.BindToWinForms(lifetime.Lifetime, automation, list, new WindowsHookManager(), new UIApplication(new ShellLocks(), new MainWindow()));
+      }
+      catch (TypeInitializationException e)
+      {
+        // The behaviour class also registers a WPF attached property when it is first used.
+        Console.Error.WriteLine("The result list behaviour needs WPF, which is not available here: {0}", e.InnerException?.Message);
+        return 1;
+      }
 
       automation.IsKeyboardFocusWithin.Change.Advise(lifetime.Lifetime, e => Console.WriteLine("Focus within the list: {0}", e.New));
       automation.ItemExecuted.Advise(lifetime.Lifetime, () => Console.WriteLine("Item executed"));
