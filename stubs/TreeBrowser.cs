@@ -11,9 +11,9 @@ using JetBrains.Application.UI.Controls.TreeGrid;
 using JetBrains.Application.UI.Controls.TreeView;
 using JetBrains.Application.UI.Controls.Utils;
 using JetBrains.Application.UI.TreeModels;
+using JetBrains.Application.UI.Utils;
 using JetBrains.DataFlow;
 using JetBrains.IDE.ResultList;
-using JetBrains.UI.TextHighlighting;
 using JetBrains.Util;
 
 namespace JetBrains.Application.Progress
@@ -170,7 +170,7 @@ namespace JetBrains.Application.UI.TreeBrowser
   }
 }
 
-namespace JetBrains.UI.TextHighlighting
+namespace JetBrains.Application.UI.Utils
 {
   public class HighlightedRange
   {
