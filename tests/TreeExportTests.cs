@@ -157,7 +157,7 @@ namespace UIInteractive.Ide.Tests
       public bool VisibilityState(TreeModelNode node) => true;
       public System.Threading.Tasks.Task<bool> PrepareQuickSearch(string text, Func<bool> checkForInterrupt) => null;
       public bool? IsQuickSearchAccepted(TreeModelNode node, string text) => null;
-      public IEnumerable<JetBrains.UI.TextHighlighting.HighlightedRange> GetQuickSearchHighlightings(TreeModelNode node, int column, string text, string searchText) => null;
+      public IEnumerable<JetBrains.Application.UI.Utils.HighlightedRange> GetQuickSearchHighlightings(TreeModelNode node, int column, string text, string searchText) => null;
       public IEnumerable<TreeModelNode> GetDefaultNodes(TreeModel model) => null;
     }
 

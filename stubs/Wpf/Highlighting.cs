@@ -87,19 +87,26 @@ namespace JetBrains.Application.UI.Components.Theming
   {
     ISimpleSignal ColorThemeChanged { get; }
     ColorTheme GetCurrentColorTheme();
-    void PrepareFrameworkElement(FrameworkElement element);
   }
 
   public partial class Theming
   {
-    private readonly ColorTheme myCurrentColorTheme = new ColorTheme();
-
     public ISimpleSignal ColorThemeChanged { get; } = new SimpleSignal();
 
-    public ColorTheme GetCurrentColorTheme() => myCurrentColorTheme;
+    public ColorTheme GetCurrentColorTheme() => new ColorTheme();
+  }
+}
 
+namespace JetBrains.UI.Theming
+{
+  /// <summary>
+  /// Kept apart from ITheming so that loading the theming, which the runnable jobs do, needs no WPF
+  /// types.
+  /// </summary>
+  public static class ThemingEx
+  {
     /// <summary>Stands for applying the theme's resources to the element; nothing is applied here.</summary>
-    public void PrepareFrameworkElement(FrameworkElement element)
+    public static void PrepareFrameworkElement(this ITheming theming, FrameworkElement element)
     {
     }
   }
