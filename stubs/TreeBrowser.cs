@@ -73,14 +73,12 @@ namespace JetBrains.Application.Progress
 
   public enum TaskThreadAffinity
   {
-    RequiresUI,
-    Concurrent
+    RequiresUI
   }
 
   public class TaskCancelable
   {
     public static readonly TaskCancelable Enabled = new TaskCancelable(true);
-    public static readonly TaskCancelable Disabled = new TaskCancelable(false);
 
     private TaskCancelable(bool canCancel)
     {
