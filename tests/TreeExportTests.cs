@@ -8,6 +8,7 @@ using JetBrains.Application.DataContext;
 using JetBrains.Application.StdApplicationUI;
 using JetBrains.Application.Threading;
 using JetBrains.Application.UI.Components.UIApplication;
+using JetBrains.Application.UI.Controls.Utils;
 using JetBrains.Application.UI.Help;
 using JetBrains.Application.UI.Progress;
 using JetBrains.Application.UI.TreeBrowser;
@@ -39,7 +40,10 @@ namespace UIInteractive.Ide.Tests
       new SimpleDataContext(TreeHost.TreePanelDataRules(myDescriptor, selection.Select(text => TreeFile.Find(myDescriptor.Model, text)).ToList()), myApplication, new HelpSystem());
 
     /// <summary>Exports as a user does: the dialog opens and the user saves the file, which is read back.</summary>
-    private string Export(ExportTreeViewFormat format, bool recursively, params string[] selection)
+    private string Export(ExportTreeViewFormat format, bool recursively, params string[] selection) =>
+      Export(CreateContext(selection), format, selection.Length > 0, recursively);
+
+    private string Export(IDataContext context, ExportTreeViewFormat format, bool selected, bool recursively)
     {
       var target = Path.GetTempFileName();
       string caption = null;
@@ -59,7 +63,7 @@ namespace UIInteractive.Ide.Tests
         Application.Idle += onIdle;
         try
         {
-          Assert.True(CreateProvider().Export(CreateContext(selection), format, selection.Length > 0, recursively));
+          Assert.True(CreateProvider().Export(context, format, selected, recursively));
         }
         finally
         {
@@ -82,6 +86,23 @@ namespace UIInteractive.Ide.Tests
     {
       Assert.Equal("  App" + Environment.NewLine + "    Lib.cs" + Environment.NewLine, Export(ExportTreeViewFormat.Text, false, "App", "Lib.cs"));
       Assert.Equal("  Lib" + Environment.NewLine + "    Lib.cs" + Environment.NewLine, Export(ExportTreeViewFormat.Text, true, "Lib"));
+    }
+
+    /// <summary>Gives every node the cells a, b and c.</summary>
+    private class ThreeCells : ITreeViewCellPresentationsProvider
+    {
+      public IPresentableItem[] GetCellPresentations(TreeModelNode node) =>
+        new[] {"a", "b", "c"}.Select(text => (IPresentableItem) new PresentableItem {RichText = new JetBrains.UI.RichText.RichText(text)}).ToArray();
+    }
+
+    [Fact]
+    public void TextExportSeparatesEveryCellButTheLast()
+    {
+      var context = new SimpleDataContext(new List<IDataRule>()
+        .AddRule("test", TreeModelBrowser.TREE_MODEL_DESCRIPTOR, myDescriptor)
+        .AddRule("test", TreeModelBrowser.TREE_MODEL_NODES, new List<TreeModelNode> {TreeFile.Find(myDescriptor.Model, "Docs")})
+        .AddRule("test", TreeModelBrowser.TREE_VIEW_CELL_PRESENTATIONS_PROVIDER, new ThreeCells()), myApplication, new HelpSystem());
+      Assert.Equal("a, b, c" + Environment.NewLine, Export(context, ExportTreeViewFormat.Text, true, false));
     }
 
     [Fact]

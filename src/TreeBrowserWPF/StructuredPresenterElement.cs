@@ -38,6 +38,7 @@ public class StructuredPresenterElement : CustomVisualsControl<System.Windows.Co
 
     protected override void OnPropertyChanged(System.Windows.DependencyPropertyChangedEventArgs e)
     {
+        base.OnPropertyChanged(e);
         if (e.Property == StructuredPresenterProperty || e.Property == System.Windows.FrameworkElement.DataContextProperty)
         {
             // A change to either the presenter or the DataContext requires a rebuild; sharing one

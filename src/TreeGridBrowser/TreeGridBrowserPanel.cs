@@ -838,7 +838,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
         if (value)
         {
           // update this values because they could be changed in other panels
-          myPreviewOrientation = myPersistence.LoadPreviewOrientation(Orientation.Horizontal);
+          myPreviewOrientation = myPersistence.LoadPreviewOrientation(Orientation.Vertical);
           myPreviewSplitterProportion = myPersistence.LoadPreviewSplitterProportion(myPreviewOrientation, DefaultPreviewSplitterProportion);
         }
 

@@ -255,7 +255,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
         mySearchTextBox.SetBinding(Control.ForegroundProperty, new Binding("Foreground") {Source = TreeGridView});
         mySearchTextBox.SetBinding(BackgroundProperty, new Binding("Background") {Source = TreeGridView});
 
-        if (myController.QuickSearchVisibilityBehavior != QuickSearchVisibilityBehavior.QuickSearchNotSupported)
+        if (myController.QuickSearchVisibilityBehavior != QuickSearchVisibilityBehavior.AutoVisible)
           mySearchTextBox.AutoHideButtonEnabled = Visibility.Collapsed;
         else
           Logger.Catch(() => TreeGridPresentableViewSearchBoxSettingsHelper.BindAutoHide(myLifetime, myEnvironment, mySearchTextBox, SearchTextBox.AutoHideProperty));

@@ -137,9 +137,8 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting {
           cells[i].Images.Where(x => x.Placement == ImagePlacement.BeforeText).ForEach(AppendPresentableItemImage);
           AppendRichText(cells[i].RichText);
           cells[i].Images.Where(x => x.Placement == ImagePlacement.AfterText).ForEach(AppendPresentableItemImage);
-          // The separator goes after every cell except the first and the last; with three cells
-          // only the middle one is followed by ", ".
-          if (i != 0 && i != cells.Length - 1)
+          // The separator goes after every cell except the last.
+          if (i != cells.Length - 1)
             myHead.Add(new XElement("span", ", "));
           progress.Advance(1);
         }
@@ -152,9 +151,8 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting {
 
     protected void AppendRichText(RichText richText) {
       foreach (var run in richText.GetFormattedParts()) {
-        // A hidden run ends the whole rich text, not just that run, so any visible runs after it
-        // are dropped.
-        if (run.Style == TextStyle.Hidden) return;
+        // A hidden run is skipped; the visible runs after it are still written.
+        if (run.Style == TextStyle.Hidden) continue;
         var span = new XElement("span");
         if (run.Style != TextStyle.Default) {
           // The first new style gets "t0", the next "t1", and so on; a style seen again reuses its

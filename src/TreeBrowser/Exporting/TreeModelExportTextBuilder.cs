@@ -28,9 +28,8 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting
         {
           myBuilder.Write(new string(' ', level*2));
           myBuilder.Write(cellPresenters[i].RichText.Text);
-          // This uses the same separator rule as the HTML export: no ", " after the first or the
-          // last cell.
-          if (i != 0 && i != cellPresenters.Length - 1)
+          // This uses the same separator rule as the HTML export: ", " after every cell but the last.
+          if (i != cellPresenters.Length - 1)
           {
             myBuilder.Write(", ");
           }

@@ -136,7 +136,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised.Exporting
       doc.Add(html);
       // The style element is placed before body inside html.
       html.AddFirst(styles);
-      html.Add(myRoot);
+      body.Add(myRoot);
 
       using (var writer = new XmlTextWriter(myStream, Encoding.UTF8))
       {
