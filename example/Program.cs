@@ -225,12 +225,12 @@ namespace Example
         Console.WriteLine("{0}: cursor {1}", what, cursor == IntPtr.Zero ? "not set" : ((StockCursors) cursor.ToInt32()).ToString());
       }
 
-      Step("Mouse over the text control", () => textControl.Window.MoveMouse(textControl, new Point(10, 10)));
+      Step("Mouse over the text control", () => textControl.Window.MoveMouse(new Point(10, 10)));
       Step("Hyperlink shown", () => new TextControlClickNavigation().SetHyperlinkCursor(lifetime.Lifetime, textControl));
       Step("Cursor reset by the system", () => User32Dll.SetCursor(new IntPtr((int) StockCursors.IBeam)));
-      Step("Mouse moves over the text control", () => textControl.Window.MoveMouse(textControl, new Point(20, 10)));
+      Step("Mouse moves over the text control", () => textControl.Window.MoveMouse(new Point(20, 10)));
       Step("Hyperlink gone", lifetime.Terminate);
-      Step("Mouse moves over the text control", () => textControl.Window.MoveMouse(textControl, new Point(30, 10)));
+      Step("Mouse moves over the text control", () => textControl.Window.MoveMouse(new Point(30, 10)));
       return 0;
     }
 

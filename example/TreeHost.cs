@@ -54,6 +54,7 @@ namespace Example
     public void Write(TreeModelNode node, ITreeModelExportWriter writer) => writer.WriteText("name", new RichText(node.DataValue.ToString()));
   }
 
+  // CellPresentations and TreePanelDataRules play the part of the WPF tree view, which cannot run here.
   public static class TreeHost
   {
     /// <summary>The data rules that a tree panel gives: its descriptor, its selected nodes and its cell presentations.</summary>

@@ -13,14 +13,11 @@ namespace JetBrains.Annotations
   {
   }
 
-  [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+  [AttributeUsage(AttributeTargets.Method)]
   public sealed class ContractAnnotationAttribute : Attribute
   {
     public ContractAnnotationAttribute(string contract)
     {
-      Contract = contract;
     }
-
-    public string Contract { get; }
   }
 }

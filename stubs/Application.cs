@@ -49,12 +49,12 @@ namespace JetBrains.UI.StdApplicationUI
 
 namespace JetBrains.Application.UI.Help
 {
-  /// <summary>Keeps the last help topic asked for; it opens no help viewer.</summary>
+  /// <summary>Opens no help viewer.</summary>
   public class HelpSystem
   {
-    public string LastTopic { get; private set; }
-
-    public void ShowHelp(string topic) => LastTopic = topic;
+    public void ShowHelp(string topic)
+    {
+    }
   }
 }
 
@@ -74,20 +74,13 @@ namespace JetBrains.Application.Icons
 {
   public class ThemedIcon
   {
-    public ThemedIcon(IconId id)
-    {
-      Id = id;
-    }
-
-    public IconId Id { get; }
-
     /// <summary>No images are loaded by this stand-in.</summary>
     public System.Windows.Media.ImageSource CurrentImageSource => null;
   }
 
   public class ThemedIcons
   {
-    public ThemedIcon this[IconId id] => new ThemedIcon(id);
+    public ThemedIcon this[IconId id] => new ThemedIcon();
   }
 
   public interface IThemedIconManager

@@ -11,14 +11,9 @@ namespace JetBrains.Application.DataContext
   {
     protected DataConstant(string name)
     {
-      Name = name;
     }
 
-    public string Name { get; }
-
     public abstract object GetValue(IDataContext context);
-
-    public override string ToString() => Name;
   }
 
   public class DataConstant<T> : DataConstant

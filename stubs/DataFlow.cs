@@ -101,13 +101,11 @@ namespace JetBrains.DataFlow
 
   public class PropertyChangedEventArgs<T>
   {
-    public PropertyChangedEventArgs(T old, T @new)
+    public PropertyChangedEventArgs(T @new)
     {
-      Old = old;
       New = @new;
     }
 
-    public T Old { get; }
     public T New { get; }
     public bool HasNew => true;
   }
@@ -124,11 +122,8 @@ namespace JetBrains.DataFlow
 
     public Property(string id, T value = default)
     {
-      Id = id;
       myValue = value;
     }
-
-    public string Id { get; }
 
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>();
 
@@ -139,9 +134,8 @@ namespace JetBrains.DataFlow
       {
         if (EqualityComparer<T>.Default.Equals(myValue, value))
           return;
-        var old = myValue;
         myValue = value;
-        Change.Fire(new PropertyChangedEventArgs<T>(old, value));
+        Change.Fire(new PropertyChangedEventArgs<T>(value));
       }
     }
   }

@@ -29,12 +29,9 @@ namespace JetBrains.ProjectModel
 
     public Solution(string name, IShellLocks locks, params object[] components)
     {
-      Name = name;
       Locks = locks;
       myComponents = components;
     }
-
-    public string Name { get; }
     public IShellLocks Locks { get; }
     public List<Project> Projects { get; } = new List<Project>();
 
@@ -171,7 +168,6 @@ namespace JetBrains.UI.Controls.GotoByName
     {
       myLifetimeDefinition = lifetimeDefinition;
       Model = model;
-      Owner = owner;
       InitialText = initialText;
       component.OpenMenu = this;
       lifetimeDefinition.Lifetime.AddAction(() =>
@@ -182,7 +178,6 @@ namespace JetBrains.UI.Controls.GotoByName
     }
 
     public GotoByNameModel Model { get; }
-    public IWin32Window Owner { get; }
     public string InitialText { get; }
 
     public void Close() => myLifetimeDefinition.Terminate();

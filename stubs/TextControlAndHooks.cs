@@ -33,27 +33,18 @@ namespace JetBrains.TextControl
     public Signal<TextControlMouseEventArgs> MouseMove { get; } = new Signal<TextControlMouseEventArgs>();
     public Point? MousePosition { get; private set; }
 
-    public void MoveMouse(ITextControl textControl, Point? position)
+    public void MoveMouse(Point? position)
     {
       MousePosition = position;
       if (position != null)
-        MouseMove.Fire(new TextControlMouseEventArgs(textControl, position.Value));
+        MouseMove.Fire(new TextControlMouseEventArgs());
     }
   }
 
   public class TextControlMouseEventArgs : EventArgs
   {
-    public TextControlMouseEventArgs(ITextControl textControl, Point position)
-    {
-      TextControl = textControl;
-      Position = position;
-    }
-
-    public ITextControl TextControl { get; }
-    public Point Position { get; }
-
     public static TextControlMouseEventArgs FromCurrentPositionAndStateIfOverTextControl(ITextControl textControl) =>
-      textControl.Window.MousePosition is Point position ? new TextControlMouseEventArgs(textControl, position) : null;
+      textControl.Window.MousePosition != null ? new TextControlMouseEventArgs() : null;
   }
 }
 
@@ -93,12 +84,6 @@ namespace JetBrains.Application.Interop.NativeHook
 {
   public class WindowsMessageEventArgs : EventArgs
   {
-    public WindowsMessageEventArgs(WindowsMessages message)
-    {
-      Message = message;
-    }
-
-    public WindowsMessages Message { get; }
   }
 
   /// <summary>The hooks of all windows: every window is hooked alike, so All and Messages are this same object.</summary>

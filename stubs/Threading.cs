@@ -13,9 +13,7 @@ namespace JetBrains.Threading
 {
   public enum TaskPriority
   {
-    Low,
-    Normal,
-    High
+    Normal
   }
 
   /// <summary>Reentrancy contracts of a member; the attribute carries no behaviour.</summary>

@@ -28,46 +28,27 @@ namespace JetBrains.Application.Progress
     void CheckForInterrupt();
   }
 
-  /// <summary>
-  /// Counts units of work; a sub-progress stands for one unit of its parent and gives it back when
-  /// it stops. Cancelling the root makes CheckForInterrupt throw in every indicator under it.
-  /// </summary>
+  /// <summary>A progress indicator with no window; nothing here cancels, so CheckForInterrupt never throws.</summary>
   public class ProgressIndicator : IProgressIndicator
   {
-    private readonly ProgressIndicator myParent;
-
-    public ProgressIndicator() : this(null)
-    {
-    }
-
-    private ProgressIndicator(ProgressIndicator parent)
-    {
-      myParent = parent;
-    }
-
     public string TaskName { get; set; }
-    public int TotalUnits { get; private set; }
-    public int DoneUnits { get; private set; }
-    public bool IsCanceled { get; set; }
 
-    public void Start(int units) => TotalUnits = units;
+    public void Start(int units)
+    {
+    }
 
-    public void Advance(int units = 1) => DoneUnits += units;
+    public void Advance(int units = 1)
+    {
+    }
 
     public void Stop()
     {
-      DoneUnits = TotalUnits;
-      myParent?.Advance();
     }
 
-    public IProgressIndicator CreateSubProgress() => new ProgressIndicator(this);
+    public IProgressIndicator CreateSubProgress() => new ProgressIndicator();
 
     public void CheckForInterrupt()
     {
-      if (myParent != null)
-        myParent.CheckForInterrupt();
-      else if (IsCanceled)
-        throw new OperationCanceledException();
     }
   }
 
@@ -78,14 +59,7 @@ namespace JetBrains.Application.Progress
 
   public class TaskCancelable
   {
-    public static readonly TaskCancelable Enabled = new TaskCancelable(true);
-
-    private TaskCancelable(bool canCancel)
-    {
-      CanCancel = canCancel;
-    }
-
-    public bool CanCancel { get; }
+    public static readonly TaskCancelable Enabled = new TaskCancelable();
   }
 }
 
@@ -94,8 +68,8 @@ namespace JetBrains.Application.UI.Progress
   public class UITaskExecutor
   {
     /// <summary>
-    /// Runs the task at once on this thread with a new progress indicator; a cancelled task gives
-    /// false, and a failed one shows its error in a message box and gives false.
+    /// Runs the task at once on this thread with a new progress indicator; a failed one shows its
+    /// error in a message box and gives false.
     /// </summary>
     public bool ExecuteTask(string title, TaskCancelable cancelable, Action<IProgressIndicator> task)
     {
@@ -103,10 +77,6 @@ namespace JetBrains.Application.UI.Progress
       {
         task(new ProgressIndicator {TaskName = title});
         return true;
-      }
-      catch (OperationCanceledException)
-      {
-        return false;
       }
       catch (Exception e)
       {
@@ -172,14 +142,6 @@ namespace JetBrains.Application.UI.Utils
 {
   public class HighlightedRange
   {
-    public HighlightedRange(int start, int length)
-    {
-      Start = start;
-      Length = length;
-    }
-
-    public int Start { get; }
-    public int Length { get; }
   }
 }
 
@@ -187,8 +149,7 @@ namespace JetBrains.Application.UI.Controls.TreeGrid
 {
   public enum FilteringMode
   {
-    Hide,
-    Highlight
+    Hide
   }
 }
 

@@ -7,7 +7,6 @@ namespace JetBrains.Application.UI.Controls.TreeListView.Contracts
 {
   public enum ResetType
   {
-    SoftReset,
     HardReset
   }
 

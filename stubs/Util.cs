@@ -12,11 +12,8 @@ namespace JetBrains.Util
 {
   public enum LoggingLevel
   {
-    OFF,
-    FATAL,
     ERROR,
     WARN,
-    INFO,
     VERBOSE,
     TRACE
   }
@@ -198,8 +195,6 @@ namespace JetBrains.Util
     public void CopyFile(FileSystemPath destination, bool overwrite) => File.Copy(FullPath, destination.FullPath, overwrite);
 
     public string ReadAllText() => File.ReadAllText(FullPath);
-
-    public override string ToString() => FullPath;
   }
 
   public static class FileSystemDefinition

@@ -1,5 +1,6 @@
 // Stand-in for the host platform: WPF and WinForms helpers of the host that the project's views
-// call. WPF does not run on Mono, so these are built and followed through the code, not run.
+// call. WPF does not run on Mono, so the WPF helpers are built and followed through the code, not
+// run; NonSecureWebBrowser, the export dialog's preview, is WinForms and does run.
 using System;
 using System.ComponentModel;
 using System.Windows;

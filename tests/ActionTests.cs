@@ -86,19 +86,19 @@ namespace UIInteractive.Ide.Tests
     {
       var textControl = new SimpleTextControl();
       var lifetime = Lifetimes.Define();
-      textControl.Window.MoveMouse(textControl, new Point(1, 1));
+      textControl.Window.MoveMouse(new Point(1, 1));
       User32Dll.SetCursor(IntPtr.Zero);
 
       new TextControlClickNavigation().SetHyperlinkCursor(lifetime.Lifetime, textControl);
       Assert.Equal(StockCursors.Hand, Cursor());
 
       User32Dll.SetCursor(new IntPtr((int) StockCursors.IBeam));
-      textControl.Window.MoveMouse(textControl, new Point(2, 1));
+      textControl.Window.MoveMouse(new Point(2, 1));
       Assert.Equal(StockCursors.Hand, Cursor());
 
       lifetime.Terminate();
       Assert.Equal(StockCursors.IBeam, Cursor());
-      textControl.Window.MoveMouse(textControl, new Point(3, 1));
+      textControl.Window.MoveMouse(new Point(3, 1));
       Assert.Equal(StockCursors.IBeam, Cursor());
     }
 

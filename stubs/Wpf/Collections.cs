@@ -10,11 +10,9 @@ namespace JetBrains.Util.Collections
     public ObjectIndexPair(T obj, int index)
     {
       Object = obj;
-      Index = index;
     }
 
     public T Object { get; }
-    public int Index { get; }
   }
 
   /// <summary>The path from a root of a tree down to an item, root first; the last step is the target.</summary>

@@ -138,10 +138,7 @@ namespace JetBrains.UI.Extensions
   {
     public DataTemplateDelegate(Func<UIElement> createElement)
     {
-      CreateElement = createElement;
     }
-
-    public Func<UIElement> CreateElement { get; }
   }
 
   public static class UriHelpers

@@ -8,7 +8,6 @@ using JetBrains.Application.UI.Components.Theming;
 using JetBrains.Application.UI.Utils;
 using JetBrains.DataFlow;
 using JetBrains.UI.Theming;
-using JetBrains.Util;
 
 namespace JetBrains.Application.UI.Utils
 {
@@ -23,18 +22,20 @@ namespace JetBrains.Application.UI.Utils
 
 namespace JetBrains.UI.TextHighlighting
 {
-  /// <summary>Highlights text in the elements under a root element; this stand-in keeps the provider it was given last.</summary>
+  /// <summary>Highlights text in the elements under a root element; this stand-in highlights nothing.</summary>
   public class TextHighlighter
   {
     public TextHighlighter(Lifetime lifetime, FrameworkElement root, ITheming theming)
     {
     }
 
-    public IHighlighingProvider Provider { get; private set; }
+    public void Highlight(IHighlighingProvider provider)
+    {
+    }
 
-    public void Highlight(IHighlighingProvider provider) => Provider = provider;
-
-    public void Undo() => Provider = null;
+    public void Undo()
+    {
+    }
   }
 }
 
@@ -77,10 +78,9 @@ namespace JetBrains.UI.Theming
 
 namespace JetBrains.Application.UI.Components.Theming
 {
-  /// <summary>The colors of a color theme; a color that it does not hold is transparent.</summary>
+  /// <summary>A color theme; this stand-in holds no colors.</summary>
   public class ColorTheme
   {
-    public IDictionary<ThemeColor, Color> Colors { get; } = new Dictionary<ThemeColor, Color>();
   }
 
   public partial interface ITheming
@@ -116,6 +116,6 @@ namespace JetBrains.UI.Extensions.ColorThemes
 {
   public static class ColorThemeEx
   {
-    public static Color GetWPFColor(this ColorTheme theme, ThemeColor color) => theme.Colors.TryGetValue(color, System.Windows.Media.Colors.Transparent);
+    public static Color GetWPFColor(this ColorTheme theme, ThemeColor color) => Colors.Transparent;
   }
 }

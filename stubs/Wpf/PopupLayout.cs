@@ -83,10 +83,7 @@ namespace JetBrains.UI.PopupLayout
   {
     public StaticAnchoringRect(Lifetime lifetime, Point screenPoint)
     {
-      ScreenPoint = screenPoint;
     }
-
-    public Point ScreenPoint { get; }
 
     public static StaticAnchoringRect FromCurrentMousePosition(Lifetime lifetime)
     {
@@ -100,10 +97,7 @@ namespace JetBrains.UI.PopupLayout
   {
     public AvalonAnchoringRect(Lifetime lifetime, UIElement element, IWindowsHookManager windowsHookManager)
     {
-      Element = element;
     }
-
-    public UIElement Element { get; }
   }
 
   /// <summary>Docks the popup to its anchor.</summary>
@@ -111,12 +105,7 @@ namespace JetBrains.UI.PopupLayout
   {
     public DockingLayouter(Lifetime lifetime, IAnchoringRect anchor, Anchoring2D anchoring)
     {
-      Anchor = anchor;
-      Anchoring = anchoring;
     }
-
-    public IAnchoringRect Anchor { get; }
-    public Anchoring2D Anchoring { get; }
   }
 }
 

@@ -22,27 +22,13 @@ namespace JetBrains.Application.UI.Controls.TreeGrid
   /// <summary>Tells a tree grid which items may collapse, which may expand and which start expanded.</summary>
   public interface IExpansionProvider
   {
-    bool IsCollapsable(object item);
-    bool IsExpandable(object item);
-    bool IsExpandedInitially(object item);
   }
 
   public class ExpansionProvider<T> : IExpansionProvider
   {
-    private readonly Func<T, bool> myIsCollapsable;
-    private readonly Func<T, bool> myIsExpandable;
-    private readonly Func<T, bool> myIsExpandedInitially;
-
     public ExpansionProvider(Func<T, bool> isCollapsable, Func<T, bool> isExpandable, Func<T, bool> isExpandedInitially)
     {
-      myIsCollapsable = isCollapsable;
-      myIsExpandable = isExpandable;
-      myIsExpandedInitially = isExpandedInitially;
     }
-
-    public bool IsCollapsable(object item) => myIsCollapsable((T) item);
-    public bool IsExpandable(object item) => myIsExpandable((T) item);
-    public bool IsExpandedInitially(object item) => myIsExpandedInitially((T) item);
   }
 
   /// <summary>Runs each action at once; queued actions go to the dispatcher.</summary>
@@ -138,19 +124,13 @@ namespace JetBrains.UI.Controls.TreeGrid
   /// <summary>Decides which items a tree grid shows: true shows, false hides, null hides the item but not its children.</summary>
   public interface IItemFilter
   {
-    bool? Accepts(object item);
   }
 
   public class DelegateItemFilter<T> : IItemFilter
   {
-    private readonly Func<T, bool?> myAccepts;
-
     public DelegateItemFilter(Func<T, bool?> accepts)
     {
-      myAccepts = accepts;
     }
-
-    public bool? Accepts(object item) => myAccepts((T) item);
   }
 
   public class TreeGridSelectedItems : Collection<object>

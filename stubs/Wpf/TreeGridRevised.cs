@@ -30,7 +30,6 @@ namespace JetBrains.Application.UI.Utils.Focus
   [Flags]
   public enum FocusOptions
   {
-    None = 0,
     StopAtHugeParents = 1,
     NoFallbackToAncestors = 2
   }
@@ -41,19 +40,13 @@ namespace JetBrains.UI.Controls.TreeGrid.Revised.Filters
   /// <summary>Decides which items a tree grid shows: true shows, false hides, null hides the item but not its children.</summary>
   public interface IFilterDescriptor
   {
-    bool? Accepts(object item);
   }
 
   public class DelegateFilterDescriptor<T> : IFilterDescriptor
   {
-    private readonly Func<T, bool?> myAccepts;
-
     public DelegateFilterDescriptor(Func<T, bool?> accepts)
     {
-      myAccepts = accepts;
     }
-
-    public bool? Accepts(object item) => myAccepts((T) item);
   }
 }
 
