@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -10,7 +9,6 @@ using JetBrains.Application.StdApplicationUI;
 using JetBrains.Application.Threading;
 using JetBrains.Application.UI.Actions;
 using JetBrains.Application.UI.Components.UIApplication;
-using JetBrains.Application.UI.Controls.GotoByName;
 using JetBrains.Application.UI.Help;
 using JetBrains.Application.UI.Progress;
 using JetBrains.Application.UI.TreeBrowser;
@@ -19,7 +17,6 @@ using JetBrains.Application.DataContext;
 using JetBrains.Application.UI.Controls.TreeListView.Contracts;
 using JetBrains.DataFlow;
 using JetBrains.DocumentManagers.Transactions;
-using JetBrains.IDE.AddReference;
 using JetBrains.IDE.ResultList;
 using JetBrains.Interop.WinApi;
 using JetBrains.Platform.UIInteractive.Ide.AddReference.Action;
@@ -30,7 +27,6 @@ using JetBrains.Platform.UIInteractive.Ide.TreeBrowserWPF;
 using JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser;
 using JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised.Exporting;
 using JetBrains.ProjectModel;
-using JetBrains.ProjectModel.DataContext;
 using JetBrains.TextControl;
 using JetBrains.UI.Controls.GotoByName;
 
@@ -182,20 +178,11 @@ namespace Example
 
     private static int AddReference(Options options)
     {
-      var locks = new ShellLocks();
-      var solution = new Solution("Example", locks, new ProjectModelEditor());
+      var solution = new Solution("Example", new ShellLocks(), new ProjectModelEditor());
       var projects = options.Arguments.Select(solution.AddProject).ToList();
-      var rules = new List<IDataRule>();
-      if (!options.Has("--no-solution"))
-        rules.AddRule("Example", ProjectModelDataConstants.SOLUTION, solution);
-      if (!options.Has("--no-project") && projects.Count > 0)
-        rules.AddRule("Example", ProjectModelDataConstants.PROJECT, projects[0]);
-      rules.AddRule("Example", GotoByNameDataConstants.CurrentSearchText, options.Value("--search"));
+      var project = !options.Has("--no-project") && projects.Count > 0 ? projects[0] : null;
       var menuComponent = new GotoByNameMenuComponent();
-      var components = new List<object> {new UIApplication(locks, new MainWindow()), menuComponent};
-      if (!options.Has("--no-collector"))
-        components.Add(new AddReferenceItemCollector());
-      var context = new SimpleDataContext(rules, components.ToArray());
+      var context = ProjectHost.AddReferenceContext(solution, !options.Has("--no-solution"), project, !options.Has("--no-collector"), options.Value("--search"), menuComponent);
 
       var action = new AddReferenceAction();
       var available = action.Update(context, new ActionPresentation(), () => false);

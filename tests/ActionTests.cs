@@ -1,23 +1,18 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
+using Example;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.ResultList;
-using JetBrains.Application.StdApplicationUI;
 using JetBrains.Application.Threading;
 using JetBrains.Application.UI.Actions;
-using JetBrains.Application.UI.Components.UIApplication;
-using JetBrains.Application.UI.Controls.GotoByName;
 using JetBrains.DataFlow;
 using JetBrains.DocumentManagers.Transactions;
-using JetBrains.IDE.AddReference;
 using JetBrains.IDE.ResultList;
 using JetBrains.Interop.WinApi;
 using JetBrains.Platform.UIInteractive.Ide.AddReference.Action;
 using JetBrains.Platform.UIInteractive.Ide.Hyperlink;
 using JetBrains.Platform.UIInteractive.Ide.ResultList;
 using JetBrains.ProjectModel;
-using JetBrains.ProjectModel.DataContext;
 using JetBrains.TextControl;
 using JetBrains.UI.Controls.GotoByName;
 using Xunit;
@@ -30,19 +25,8 @@ namespace UIInteractive.Ide.Tests
     private readonly Solution mySolution = new Solution("Example", new ShellLocks(), new ProjectModelEditor());
     private readonly GotoByNameMenuComponent myMenuComponent = new GotoByNameMenuComponent();
 
-    private IDataContext CreateContext(bool withSolution, Project project, bool withCollector, string searchText = null)
-    {
-      var rules = new List<IDataRule>();
-      if (withSolution)
-        rules.AddRule("test", ProjectModelDataConstants.SOLUTION, mySolution);
-      if (project != null)
-        rules.AddRule("test", ProjectModelDataConstants.PROJECT, project);
-      rules.AddRule("test", GotoByNameDataConstants.CurrentSearchText, searchText);
-      var components = new List<object> {new UIApplication(mySolution.Locks, new MainWindow()), myMenuComponent};
-      if (withCollector)
-        components.Add(new AddReferenceItemCollector());
-      return new SimpleDataContext(rules, components.ToArray());
-    }
+    private IDataContext CreateContext(bool withSolution, Project project, bool withCollector, string searchText = null) =>
+      ProjectHost.AddReferenceContext(mySolution, withSolution, project, withCollector, searchText, myMenuComponent);
 
     [Fact]
     public void AddReferenceIsOfferedOnlyWithASolutionAndAProject()
