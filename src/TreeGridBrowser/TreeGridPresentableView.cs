@@ -371,10 +371,10 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
             mySelectedBeforeFiltering = (TreeModelNode) TreeGridView.SelectedItem ?? (TreeModelNode) TreeGridView.FocusedItem;
 
           var filteredText = GetFilterTextOrNull();
-          // Null means quick search has no text box, so no filter is queued. An empty string still
-          // goes on to prepare.
+          // Null means quick search has no text box or is not supported; the visibility states still
+          // filter, so it goes on to prepare as empty text.
           if (filteredText == null)
-            return;
+            filteredText = string.Empty;
 
           // The age is captured here so the queued search can tell that a newer UpdateFilter call
           // has started since, and then drop its own result.

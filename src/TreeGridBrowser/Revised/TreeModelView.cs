@@ -89,7 +89,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised
       {
         RowPresentationMode = RowPresentationMode.ScreenSize,
         ExpansionProvider = new ExpansionProvider<TreeModelNode>(IsCollapsable, JetFunc<TreeModelNode>.True, node => myDescriptor.ExpandNodeInitially(node)),
-        ItemsSource = ((LiveTreeModel)myDescriptor.Model).Children,
+        ItemsSource = (myDescriptor.Model as LiveTreeModel)?.Children,
         FilteringMode = myDescriptor.FilteringMode,
         ActionInvokator = new ReentrancyGuardedActionInvocator(application.ShellLocks.ReentrancyGuard),
         RowStyleSelector = new StyleSelectorDelegate((data, row) => SelectRowStyle((TreeModelNode)data)),
@@ -116,7 +116,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised
       if (providerFactory != null)
       {
         // With a children provider factory the root collection starts empty and the providers
-        // supply the nodes, replacing the Children collection assigned in the initializer above.
+        // supply the nodes, replacing whatever the initializer above assigned.
         myTreeGridView.ItemsSource = new BindableCollection<object>();
         myTreeGridView.ChildrenProvider = providerFactory.CreateChildrenProvider();
         myTreeGridView.ParentProvider = providerFactory.CreateParentProvider();
@@ -299,11 +299,12 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised
       // The cancellation callback always returns false, so this preparation is never asked to stop
       // early.
       var quickSearchPreparation = myDescriptor.PrepareQuickSearch(filterText, JetFunc<bool>.False);
-      // The filter is replaced only when the descriptor's preparation completes; the lambda
-      // captures this call's filter text, so each completed preparation installs a filter for the
-      // text it was started with.
+      // The filter is replaced only when the descriptor's preparation completes, and only if the
+      // box still holds the text it was started with; a later edit or clear has its own update.
       quickSearchPreparation.GetAwaiter().OnCompleted(() =>
       {
+        if (GetFilterTextOrNull() != filterText)
+          return;
         myTreeGridView.Filter = new DelegateFilterDescriptor<TreeModelNode>(node => myDescriptor.IsQuickSearchAccepted(node, filterText));
         myChildrenChangedReactionGroupdingEvent.CancelIncoming();
       });
