@@ -46,7 +46,7 @@ public class UIResultListPublisherBehavior
 
     // Every source sets the flag from ContainsFocus rather than from the event kind, so a
     // misleading or out-of-order event cannot leave a wrong value behind.
-    var focus = new EventHandler((param0, param1) =>
+    var focus = new EventHandler((sender, args) =>
     {
       logger.Trace("Got Enter/Leave/GotFocus/LostFocus/WM event, ContainsFocus state is {0}.", view.ContainsFocus);
       automation.IsKeyboardFocusWithin.Value = view.ContainsFocus;
@@ -119,8 +119,7 @@ public class UIResultListPublisherBehavior
       throw new ArgumentNullException("view");
     // Same naming scheme as for WinForms views: the type name, a plus sign, then a per-object
     // random name.
-    var result = Logger.GetLogger(typeof (UIResultListPublisherBehavior).FullName + "+" + StringUtil.GenerateRandomNameForObject(view));
-    return result;
+    return Logger.GetLogger(typeof (UIResultListPublisherBehavior).FullName + "+" + StringUtil.GenerateRandomNameForObject(view));
   }
 
   private static void Run(Lifetime lifetime, UIResultListPublisherAutomation automation, System.Windows.FrameworkElement element)

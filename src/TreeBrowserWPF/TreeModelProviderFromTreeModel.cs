@@ -20,10 +20,10 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowserWPF
     /// Handlers start as empty lambdas, so raising these events never needs a null check, even with
     /// no subscribers.
     /// </summary>
-    public event Action<ITreeModelChangeTracker> ModelChanging = param0 =>
+    public event Action<ITreeModelChangeTracker> ModelChanging = tracker =>
       {};
-    public event ResetChangeDelegate NotifyReset = (param0, param1, param2) => {};
-    public event Action<ITreeModelChangeTracker> ModelChanged = param0 => {};
+    public event ResetChangeDelegate NotifyReset = (tracker, model, resetType) => {};
+    public event Action<ITreeModelChangeTracker> ModelChanged = tracker => {};
 
     public TreeModelProviderFromTreeModel([NotNull] TreeModel treeModel)
     {

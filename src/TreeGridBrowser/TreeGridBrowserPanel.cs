@@ -160,8 +160,8 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
    
       myPersistence = new TreeModelBrowserPanelPersistence(descriptor.GetType().Name, environment.Settings, descriptor.Solution);
 
-      var ptv = descriptor as ITreeViewControllerWithPreview;
-      bool defaultVisibility = ptv != null && ptv.PreviewSupport == PreviewSupport.VisibleByDefault;
+      var controllerWithPreview = descriptor as ITreeViewControllerWithPreview;
+      bool defaultVisibility = controllerWithPreview != null && controllerWithPreview.PreviewSupport == PreviewSupport.VisibleByDefault;
       myPreviewVisible = myPersistence.LoadPreviewVisible(defaultVisibility);
       myPreviewOrientation = myPersistence.LoadPreviewOrientation(Orientation.Vertical);
       myPreviewSplitterProportion = myPersistence.LoadPreviewSplitterProportion(myPreviewOrientation, DefaultPreviewSplitterProportion);
@@ -180,8 +180,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
     {
       if (!myController.GuardActions)
       {
-        IActionInvocator result = new DefaultActionInvocator(Dispatcher);
-        return result;
+        return new DefaultActionInvocator(Dispatcher);
       }
       return new ReentrancyGuardedActionInvocator(myEnvironment.Threading.ReentrancyGuard);
     }
@@ -261,8 +260,8 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
       // When the preview is hidden it is still synchronized if the descriptor asks for
       // SupportedAlways. It is also synchronized when the descriptor does not implement the
       // preview interface.
-      var ptv = myController as ITreeViewControllerWithPreview;
-      if (!PreviewVisible && ptv != null && ptv.PreviewSupport != (PreviewSupport.SupportedAlways))
+      var controllerWithPreview = myController as ITreeViewControllerWithPreview;
+      if (!PreviewVisible && controllerWithPreview != null && controllerWithPreview.PreviewSupport != PreviewSupport.SupportedAlways)
         return;
 
       // The grouping event is created lazily and lives as long as the panel's lifetime. Repeated
@@ -297,7 +296,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
       get { return myController; }
     }
 
-    protected void UpdateLayout(System.Windows.Controls.Orientation previewOrientaion, bool previewVisible)
+    protected void UpdateLayout(System.Windows.Controls.Orientation previewOrientation, bool previewVisible)
     {
       // The column and row definitions are built only on the first call. Later calls reuse the
       // indices fixed here, and the rest of this class addresses them by position.
@@ -352,7 +351,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
         if (uiTreeElements.IsWinForms)
         {
           // now embed in WPF. Otherwise the native windows expands into its own window, exploding strange.
-          var kg = (uiTreeElements.Control.Handle);
+          _ = uiTreeElements.Control.Handle;
         }
       }
 
@@ -403,7 +402,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
       // In the vertical orientation the tree, splitter and preview sit side by side in columns 0,
       // 1 and 2, all spanning rows 3 to 5. In the horizontal orientation they are stacked in rows
       // 3, 4 and 5 across all three columns.
-      if (previewOrientaion == System.Windows.Controls.Orientation.Vertical)
+      if (previewOrientation == System.Windows.Controls.Orientation.Vertical)
       {
         if (myPreviewControlHost != null)
           myPreviewControlHost.InGrid(column: 2, row: 3, colSpan: 1, rowSpan: 3);
@@ -471,25 +470,25 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
 
     private double GetActualPreviewSplitterProportion()
     {
-      double size1 = 0, size2 = 0;
+      double treeSize = 0, previewSize = 0;
       if (myPreviewOrientation == Orientation.Vertical)
       {
-        size1 = ColumnDefinitions[0].ActualWidth;
-        size2 = ColumnDefinitions[2].ActualWidth;
+        treeSize = ColumnDefinitions[0].ActualWidth;
+        previewSize = ColumnDefinitions[2].ActualWidth;
       }
       else
       {
-        size1 = RowDefinitions[3].ActualHeight;
-        size2 = RowDefinitions[5].ActualHeight;
+        treeSize = RowDefinitions[3].ActualHeight;
+        previewSize = RowDefinitions[5].ActualHeight;
       }
 
       // A collapsed or unmeasured tree cell would divide by zero, so a large fixed ratio is
       // returned instead and the grid definitions are left as they are.
-      if (Math.Abs(size1) < 0.0001) return 100;
+      if (Math.Abs(treeSize) < 0.0001) return 100;
 
       // The ratio of preview to tree in device-independent units. With a tree of 400 and a preview
       // of 200 this gives 0.5, which is stored as the preview's star weight.
-      var result = size2/size1;
+      var result = previewSize/treeSize;
 
       // restore proportion values
       if (myPreviewOrientation == Orientation.Vertical)

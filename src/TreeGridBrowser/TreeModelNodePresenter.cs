@@ -67,7 +67,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
     /// Passed to the structured presenter so text and icons can differ for selected, focused or
     /// expanded rows.
     /// </summary>
-    private PresentationState myCurrentPresentaionState = new PresentationState();
+    private PresentationState myCurrentPresentationState = new PresentationState();
     private TreeGridRow myTreeGridRow;
     private PresentableItem myPreviousPresentableItem;
 
@@ -109,8 +109,8 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
       {
         myTreeGridRow.GotFocus -= OnTreeGridRowStateChanged;
         myTreeGridRow.LostFocus -= OnTreeGridRowStateChanged;
-        myTreeGridRow.IsSelectedChanged -= OnTreeGridRowState1Changed;
-        myTreeGridRow.IsExpandedChanged -= OnTreeGridRowState1Changed;
+        myTreeGridRow.IsSelectedChanged -= OnTreeGridRowStatePropertyChanged;
+        myTreeGridRow.IsExpandedChanged -= OnTreeGridRowStatePropertyChanged;
         myTreeGridRow = null;
       }
 
@@ -130,8 +130,8 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
       {
         myTreeGridRow.GotFocus += OnTreeGridRowStateChanged;
         myTreeGridRow.LostFocus += OnTreeGridRowStateChanged;
-        myTreeGridRow.IsSelectedChanged += OnTreeGridRowState1Changed;
-        myTreeGridRow.IsExpandedChanged += OnTreeGridRowState1Changed;
+        myTreeGridRow.IsSelectedChanged += OnTreeGridRowStatePropertyChanged;
+        myTreeGridRow.IsExpandedChanged += OnTreeGridRowStatePropertyChanged;
 
         UpdatePresentationState();
       }
@@ -152,7 +152,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
       return base.MeasureOverride(constraint);
     }
 
-    private void OnTreeGridRowState1Changed(object sender, DependencyPropertyChangedEventArgs e)
+    private void OnTreeGridRowStatePropertyChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
       UpdatePresentationState();
     }
@@ -202,7 +202,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
 
     public PresentationState GetCurrentPresentationState()
     {
-      return myCurrentPresentaionState;
+      return myCurrentPresentationState;
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
           return;
 
         var presentationItem = new PresentableItem();
-        myStructuredPresenter.UpdateItem(modelNode, presentationItem, myCurrentPresentaionState);
+        myStructuredPresenter.UpdateItem(modelNode, presentationItem, myCurrentPresentationState);
 
         // The equality shortcut is taken only once the checkbox is in the panel, so the first
         // build of a checkable row always adds it.
@@ -421,9 +421,9 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
 
       // Rebuilds only on a real change so focus events that leave the state unchanged cost
       // nothing.
-      if (!Equals(state, myCurrentPresentaionState))
+      if (!Equals(state, myCurrentPresentationState))
       {
-        myCurrentPresentaionState = state;
+        myCurrentPresentationState = state;
         OnPresentationStateChanged();
       }
     }
@@ -509,7 +509,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
 
     protected virtual RichTextPresenter CreateRichTextPresenter(RichText richText, bool isAutoContrasted, TextTrimming textTrimming)
     {
-      var richTextPresenter = new RichTextPresenter(richText)
+      return new RichTextPresenter(richText)
                               {
                                   IsAutoContrasted = isAutoContrasted,
                                   VerticalAlignment = VerticalAlignment.Center,
@@ -517,8 +517,6 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
                                   TextTrimming = textTrimming,
                                   Background = Brushes.Transparent
                               };
-
-      return richTextPresenter;
     }
   }
 }

@@ -11,12 +11,12 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting
   /// </summary>
   internal class TreeModelExportTextBuilder : TreeModelCellPresentersExportBase
   {
-    [JetBrains.Annotations.NotNull] private readonly TextWriter myBuilder;
+    [JetBrains.Annotations.NotNull] private readonly TextWriter myWriter;
 
-    public TreeModelExportTextBuilder(TextWriter builder, ITreeViewCellPresentationsProvider cellPresentationsProvider)
+    public TreeModelExportTextBuilder(TextWriter writer, ITreeViewCellPresentationsProvider cellPresentationsProvider)
       : base(cellPresentationsProvider)
     {
-      myBuilder = builder;
+      myWriter = writer;
     }
 
     protected override void ProcessCellPresentations(int level, TreeModelNode treeModelNode, IPresentableItem[] cellPresenters, IProgressIndicator progress)
@@ -26,16 +26,16 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting
         progress.Start(cellPresenters.Length);
         for (int i = 0; i < cellPresenters.Length; i++)
         {
-          myBuilder.Write(new string(' ', level*2));
-          myBuilder.Write(cellPresenters[i].RichText.Text);
+          myWriter.Write(new string(' ', level*2));
+          myWriter.Write(cellPresenters[i].RichText.Text);
           // This uses the same separator rule as the HTML export: ", " after every cell but the last.
           if (i != cellPresenters.Length - 1)
           {
-            myBuilder.Write(", ");
+            myWriter.Write(", ");
           }
           progress.Advance();
         }
-        myBuilder.WriteLine();
+        myWriter.WriteLine();
       }
       finally
       {

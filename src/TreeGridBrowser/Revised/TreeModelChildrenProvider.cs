@@ -185,8 +185,7 @@ internal class TreeModelChildrenProvider : IChildrenProvider
     if (itemContainer != null)
       return !((ITreeModelNode)itemContainer).Children.IsEvaluated || ((ITreeModelNode)itemContainer).Children.Any();
 
-    var foo = GetNodeChildrenOf(node);
-    return 0 != foo.Count;
+    return 0 != GetNodeChildrenOf(node).Count;
   }
 
   /// <summary>

@@ -63,7 +63,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised
 
     [CanBeNull] private GroupingEvent mySearchGroupingEvent;
     [CanBeNull] private GroupingEvent myHighlightingGroupingEvent;
-    [CanBeNull] private GroupingEvent myChildrenChangedReactionGroupdingEvent;
+    [CanBeNull] private GroupingEvent myChildrenChangedReactionGroupingEvent;
 
     public TreeGridView View => myTreeGridView;
 
@@ -206,11 +206,11 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised
         TreeGridPresentableViewSearchBoxSettingsHelper.BindAutoHide(lifetime, application, mySearchTextBox, SearchTextBox.AutoHideProperty);
       }
       mySearchTextBox.ShowPinButton = descriptor.QuickSearchVisibilityBehavior == QuickSearchVisibilityBehavior.AutoVisible;
-      myChildrenChangedReactionGroupdingEvent = myApplication.ShellLocks.CreateGroupingEvent(myLifetime, "myChildrenChangedReactionGroupdingEvent", ourChildrenChangedReactionDelay, QueueQuickSearchUpdate);
+      myChildrenChangedReactionGroupingEvent = myApplication.ShellLocks.CreateGroupingEvent(myLifetime, "myChildrenChangedReactionGroupingEvent", ourChildrenChangedReactionDelay, QueueQuickSearchUpdate);
       // Children changes feed a separate one-second grouping event so that a tree that keeps
       // changing re-runs the quick search at most about once a second; UpdateFilter cancels this
       // event whenever it applies or clears a filter.
-      myTreeGridView.ChildrenChanged += (o, e) => myChildrenChangedReactionGroupdingEvent.FireIncoming();
+      myTreeGridView.ChildrenChanged += (o, e) => myChildrenChangedReactionGroupingEvent.FireIncoming();
 
       {
         var resource = new ResourceDictionary();
@@ -292,7 +292,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised
       if (filterText.IsNullOrWhitespace())
       {
         myTreeGridView.Filter = null;
-        myChildrenChangedReactionGroupdingEvent.CancelIncoming();
+        myChildrenChangedReactionGroupingEvent.CancelIncoming();
         return;
       }
 
@@ -306,7 +306,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised
         if (GetFilterTextOrNull() != filterText)
           return;
         myTreeGridView.Filter = new DelegateFilterDescriptor<TreeModelNode>(node => myDescriptor.IsQuickSearchAccepted(node, filterText));
-        myChildrenChangedReactionGroupdingEvent.CancelIncoming();
+        myChildrenChangedReactionGroupingEvent.CancelIncoming();
       });
     }
 
@@ -323,9 +323,9 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised
             return EmptyList<HighlightedRange>.InstanceList;
           // Highlight ranges are computed for the node of the enclosing row; an element outside
           // any tree row gets no highlighting.
-          var level0 = element.FindVisualAncestor<TreeGridRow>();
-          var level0Node = level0?.Item as TreeModelNode;
-          return level0Node == null ? EmptyList<HighlightedRange>.InstanceList : myDescriptor.GetQuickSearchHighlightings(level0Node, 0, text, filterText);
+          var row = element.FindVisualAncestor<TreeGridRow>();
+          var rowNode = row?.Item as TreeModelNode;
+          return rowNode == null ? EmptyList<HighlightedRange>.InstanceList : myDescriptor.GetQuickSearchHighlightings(rowNode, 0, text, filterText);
         }));
       }
       else
