@@ -12,11 +12,11 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
 {
   // Useful for custom scheduling of actions to be run under UI read lock
   // Must not be used for application-wide actions
+  /// <summary>
+  /// Runs queued UI actions in order, in one batch, inside the model read brackets.
+  /// </summary>
   internal class LocallyPendedActionQueue
   {
-    /// <summary>
-    /// Runs queued UI actions in order, in one batch, inside the model read brackets.
-    /// </summary>
     private readonly Lifetime myLifetime;
     private bool myPendedActionsExecutionDispatched;
     private readonly IShellLocks myShellLocks;
