@@ -61,8 +61,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser
           // Stays empty until the task finishes; the dialog is reached only after a successful run
           // has assigned it.
           FileSystemPath tempFile = FileSystemPath.Empty;
-          var uiTaskExecutorSwitchingImplementation = myUITaskExecutorSwitchingImplementation;
-          var executor = uiTaskExecutorSwitchingImplementation.CreateExecutor(TaskThreadAffinity.RequiresUI, parentWin32Window);
+          var executor = myUITaskExecutorSwitchingImplementation.CreateExecutor(TaskThreadAffinity.RequiresUI, parentWin32Window);
           // If the task is cancelled or fails, ExecuteTask returns false and no dialog is shown.
           if(!executor.ExecuteTask(String.Format("Export {0}", title), cancelable, 
             progress =>

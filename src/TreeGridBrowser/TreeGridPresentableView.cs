@@ -779,8 +779,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
           {
             if (!TryFindNodeByPreservedPath(myFocusedPath, out var nearestPreviousNode))
             {
-              var possibleFocusedNode = GetNodesByDataValue(myFocusedPath.Target.DataValue).FirstOrDefault() ?? nearestPreviousNode;
-              focusedNode = possibleFocusedNode;
+              focusedNode = GetNodesByDataValue(myFocusedPath.Target.DataValue).FirstOrDefault() ?? nearestPreviousNode;
             }
             else
               focusedNode = nearestPreviousNode;
@@ -894,7 +893,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
 
       private void WarmUp(ObjectIndexPath<TreeModelNode> path)
       {
-        path.ForEach(x => GetNodesByDataValue(x.Object.DataValue).ForEach(y => { var children = y.Children; } ));
+        path.ForEach(x => GetNodesByDataValue(x.Object.DataValue).ForEach(y => { _ = y.Children; } ));
       }
 
       private IEnumerable<TreeModelNode> GetNodesByDataValue(object dataValue)

@@ -62,8 +62,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
         return null;
       }
 
-      var treeModelNode = source[index + 1];
-      return treeModelNode;
+      return source[index + 1];
     }
 
     [CanBeNull]
@@ -81,10 +80,9 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser
       if (index == 0)
         return container;
 
-      var treeModelNode = source[index - 1];
       // Descends to the deepest last visible descendant of the previous sibling, mirroring the
       // order used by Next.
-      return LastChild(treeModelNode, predicate);
+      return LastChild(source[index - 1], predicate);
     }
 
     [NotNull]

@@ -74,7 +74,6 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting
 
     protected override void ProcessCellPresentations(int level, TreeModelNode treeModelNode, IPresentableItem[] cells, IProgressIndicator progress)
     {
-      var columnNames = myColumnNames;
       progress.CheckForInterrupt();
       try
       {
@@ -84,7 +83,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeBrowser.Exporting
           // Given names are indexed by cell position, so there must be at least as many names as
           // cells, and no two can be equal, since an element cannot hold duplicate attribute
           // names.
-          var attributeName = columnNames == null ? "column" + i : columnNames[i];
+          var attributeName = myColumnNames == null ? "column" + i : myColumnNames[i];
           var attr = new XAttribute(attributeName, cells[i].RichText.Text);
           myHead.Add(attr);
           progress.Advance();

@@ -15,6 +15,6 @@ internal class SelectedItemsChangedSignalFromSearch : SelectedItemsChangedSignal
   {
     EventHandler onFilterInvalidated = (sender, args) => Fire();
     // The subscription is bound to the lifetime and removed when it terminates.
-    lifetime.AddBracket((Action) (() => view.FilterInvalidated += onFilterInvalidated), (Action) (() => view.FilterInvalidated -= onFilterInvalidated));
+    lifetime.AddBracket(() => view.FilterInvalidated += onFilterInvalidated, () => view.FilterInvalidated -= onFilterInvalidated);
   }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Specialized;
 using JetBrains.DataFlow;
 using JetBrains.UI.Controls.TreeGrid.Revised;
@@ -17,6 +16,6 @@ internal class SelectedItemsChangedSignalFromUser : SelectedItemsChangedSignalBa
     NotifyCollectionChangedEventHandler onSelectedItemsChanged = (o, e) => Fire();
     // The bracket subscribes now and unsubscribes when the lifetime terminates, so the view never
     // keeps a handler past the lifetime.
-    lifetime.AddBracket((Action) (() => treeGridView.SelectedItemsChanged += onSelectedItemsChanged), (Action) (() => treeGridView.SelectedItemsChanged -= onSelectedItemsChanged));
+    lifetime.AddBracket(() => treeGridView.SelectedItemsChanged += onSelectedItemsChanged, () => treeGridView.SelectedItemsChanged -= onSelectedItemsChanged);
   }
 }

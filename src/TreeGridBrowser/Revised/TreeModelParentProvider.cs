@@ -21,9 +21,6 @@ internal class TreeModelParentProvider : IParentProvider
     if (node == null)
       return null;
 
-    TreeModelNode targetNode = (TreeModelNode)node;
-    TreeModelNode containerNode = Model.GetNodeContainer(targetNode);
-
-    return containerNode;
+    return Model.GetNodeContainer((TreeModelNode)node);
   }
 }

@@ -194,8 +194,7 @@ namespace JetBrains.Platform.UIInteractive.Ide.TreeGridBrowser.Revised.Exporting
 
     private XElement CreateIndent(int level)
     {
-      var result = new XElement("span", new XAttribute("style", "margin-left: " + level * 20 + "px"));
-      return result;
+      return new XElement("span", new XAttribute("style", "margin-left: " + level * 20 + "px"));
     }
   }
 }

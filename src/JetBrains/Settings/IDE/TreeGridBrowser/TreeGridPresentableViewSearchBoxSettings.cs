@@ -1,5 +1,4 @@
 using System;
-using System.Linq.Expressions;
 using JetBrains.ActionManagement;
 using JetBrains.Application;
 using JetBrains.Application.Settings;
@@ -42,8 +41,8 @@ namespace JetBrains.Settings.IDE.TreeGridBrowser
       {
         ISettingsStore settings = application.Settings;
         IContextBoundSettingsStoreLive boundSettingsStoreLive = settings.BindToContextLive(lifetime, ContextRange.ApplicationWide);
-        IProperty<bool> propertyAutoHide = boundSettingsStoreLive.GetValueProperty<TreeGridPresentableViewSearchBoxSettings, bool>(lifetime, (Expression<Func<TreeGridPresentableViewSearchBoxSettings, bool>>) (x => x.AutoHide));
-        IProperty<bool> entryWasNoticeShownProperty = boundSettingsStoreLive.GetValueProperty<TreeGridPresentableViewSearchBoxSettings, bool>(lifetime, (Expression<Func<TreeGridPresentableViewSearchBoxSettings, bool>>) (x => x.WasNoticeShown));
+        IProperty<bool> propertyAutoHide = boundSettingsStoreLive.GetValueProperty<TreeGridPresentableViewSearchBoxSettings, bool>(lifetime, x => x.AutoHide);
+        IProperty<bool> entryWasNoticeShownProperty = boundSettingsStoreLive.GetValueProperty<TreeGridPresentableViewSearchBoxSettings, bool>(lifetime, x => x.WasNoticeShown);
         // Two-way binding keeps the dependency property and the stored AutoHide value in sync for
         // the lifetime, so toggling the UI persists the setting.
         PropertyBinding.CreateBidirectional<bool>(lifetime, propertyAutoHide, dependencyObject, dependencyProperty);
@@ -51,7 +50,7 @@ namespace JetBrains.Settings.IDE.TreeGridBrowser
         // can appear at most once.
         if (entryWasNoticeShownProperty.Value)
           return;
-        propertyAutoHide.Change.Advise_HasNew(lifetime, (Action<PropertyChangedEventArgs<bool>>) (e => application.Threading.ExecuteOrQueue("TypeToSearchNotice", (Action) (() =>
+        propertyAutoHide.Change.Advise_HasNew(lifetime, e => application.Threading.ExecuteOrQueue("TypeToSearchNotice", () =>
         {
           // Checked again inside the queued action because several changes may queue before the
           // first runs; only a switch to true shows the notice.
@@ -61,9 +60,9 @@ namespace JetBrains.Settings.IDE.TreeGridBrowser
           // finds the flag set.
           entryWasNoticeShownProperty.SetValue(true);
           MessageBox.ShowInfo("To search next time, start typing when the focus is in the window", "Search box is hidden", application.MainWindow.TryGetActiveWindowHandle());
-        }))));
+        }));
       }
-      catch (Exception ex)
+      catch (Exception)
       {
       }
     }
