@@ -19,7 +19,7 @@ using Xunit;
 
 namespace UIInteractive.Ide.Tests
 {
-  /// <summary>Jobs 6, 7 and 8: the add-reference action, the hyperlink cursor and result-list publishing.</summary>
+  /// <summary>The add-reference action, the hyperlink cursor and result-list publishing.</summary>
   public class ActionTests
   {
     private readonly Solution mySolution = new Solution("Example", new ShellLocks(), new ProjectModelEditor());

@@ -20,7 +20,7 @@ using Xunit;
 
 namespace UIInteractive.Ide.Tests
 {
-  /// <summary>Job 1 and 2: the export provider, as the IDE calls it, and the export dialog.</summary>
+  /// <summary>The export provider, as the IDE calls it, and the export dialog.</summary>
   public class TreeExportTests
   {
     private class Placeholder : ITempNodeValue

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace UIInteractive.Ide.Tests
 {
-  /// <summary>Jobs 3, 4 and 5: the revised exporter, walking a tree, and a tree model as a tree-list provider.</summary>
+  /// <summary>The revised exporter, walking a tree, and a tree model as a tree-list provider.</summary>
   public class TreeModelTests
   {
     private readonly TreeModel myModel = TreeFile.Parse(new[] {"A", "  A1", "    A1a", "    A1b", "  A2", "B", "  B1", "C"});
